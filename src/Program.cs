@@ -1,0 +1,471 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace SSMSAddin.Uninstaller
+{
+    /// <summary>
+    /// Console cleanup tool. Main runs the bundle uninstallers first, then deletes files, package
+    /// caches and uninstall registry entries, so leftovers are removed only after the installers
+    /// have had their chance to clean up.
+    /// </summary>
+    class Program
+
+    {
+        static List<string> RalteViaBundleGuids = null;
+        static void Main(string[] args)
+        {
+            // The list holds bundle upgrade codes, not product codes. GetUninstallString matches
+            // them against the BundleUpgradeCode multi-string value of each Uninstall entry.
+            RalteViaBundleGuids = new List<string>();
+            Console.WriteLine("Detecting stale installations of SSMS Addin");
+            RalteViaBundleGuids.Add("{96E13AF9-8EEE-4D9E-A4D0-DFCBBEAFFFC4}");
+            RalteViaBundleGuids.Add("{9AA7DD22-2CC0-4158-AD9D-F904CE2DB444}");
+
+
+            // Each code is handled on its own. A code with no installed bundle still triggers
+            // UninstallManually, so the MSI-level sweep can run once per code.
+            foreach (string RalteViaBundleGuid in RalteViaBundleGuids)
+            {
+                // Despite the name, this call blocks until every uninstaller it starts has exited.
+                // The return value is ignored.
+                RunUninstallMsiAsync(RalteViaBundleGuid);
+            }
+            // This runs after the installers, because any file an installer already removed would
+            // make the deletes below throw.
+            DeleteAddinFilesManually();
+            // Package cache folders are removed only after the uninstallers ran, since a bundle's
+            // quiet uninstall command normally points at the setup executable stored in that
+            // cache.
+            RemovePackageCaches();
+            RemoveRegistryEntries();
+            Console.WriteLine("Uninstall Successfull");
+            // This keeps the console window open until Enter is pressed.
+            Console.ReadLine();
+        }
+
+        /// <summary>
+        /// Deletes Uninstall entries whose DisplayName equals "RalteVia" exactly, so the match is
+        /// ordinal and case-sensitive. On 64-bit Windows only the WOW6432Node copy is searched,
+        /// which is where 32-bit installers register.
+        /// </summary>
+        private static void RemoveRegistryEntries()
+        {
+            Console.WriteLine("Removing Registry Entries");
+            List<string> removedKeys = new List<string>();
+            // On 32-bit Windows there is no WOW6432Node, so the plain Uninstall path is used
+            // instead.
+            if (!Environment.Is64BitOperatingSystem)
+            {
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                {
+                    using (RegistryKey subkey = key.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true))
+                    {
+                        if (subkey != null)
+                        {
+                            foreach (var subkeyName in subkey.GetSubKeyNames())
+                            {
+
+                                using (var swK = subkey.OpenSubKey(subkeyName))
+                                {
+                                    // This line throws NullReferenceException if the subkey was
+                                    // deleted between enumeration and open. Nothing in this method
+                                    // catches it.
+                                    var dn = swK.GetValue("DisplayName");
+                                    if (dn != null)
+                                    {
+                                        var dnStr = dn as string;
+                                        // A DisplayName stored as a non-string type becomes null
+                                        // here and never matches.
+                                        if (dnStr == "RalteVia")
+                                        {
+                                            // DeleteSubKey removes a leaf key only and throws if
+                                            // the entry has child keys. The parent was opened
+                                            // writable on line 45 so that this delete is allowed.
+                                            subkey.DeleteSubKey(subkeyName);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                {
+                    using (RegistryKey subkey = key.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true))
+                    {
+                        if (subkey != null)
+                        {
+                            foreach (var subkeyName in subkey.GetSubKeyNames())
+                            {
+
+                                using (var swK = subkey.OpenSubKey(subkeyName))
+                                {
+                                    var dn = swK.GetValue("DisplayName");
+                                    if (dn != null)
+                                    {
+                                        var dnStr = dn as string;
+                                        if (dnStr == "RalteVia")
+                                        {
+                                            subkey.DeleteSubKey(subkeyName);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+
+
+        /// <summary>
+        /// Deletes every folder under the package cache that directly contains raltevia-setup.exe,
+        /// together with all of that folder's contents. Each cache folder holds one bundle's setup.
+        /// </summary>
+        private static void RemovePackageCaches()
+        {
+            Console.WriteLine("Removing Local Package Caches");
+
+            // If this root is missing, GetFiles throws DirectoryNotFoundException. Nothing here
+            // catches it, so Main stops before the registry cleanup runs.
+            var rootPath = @"C:\ProgramData\Package Cache";
+
+            // The search is recursive, so nested cache layouts are found as well.
+            var allPossibleSetupFiles = Directory.GetFiles(rootPath, "raltevia-setup.exe", SearchOption.AllDirectories);
+            foreach (var file in allPossibleSetupFiles)
+            {
+                var parentDir = new FileInfo(file).Directory.FullName;
+                Directory.Delete(parentDir, true);
+            }
+        }
+
+        /// <summary>
+        /// Fixed paths are used here: 11.0 and 12.0 hold .AddIn files, while 130, 140 and 18 hold
+        /// extension folders. Because all the steps share one try block, the first failure skips
+        /// every step after it.
+        /// </summary>
+        private static void DeleteAddinFilesManually()
+        {
+            Console.WriteLine("Deleting Directories");
+            try
+            {
+
+                // File.Delete does not throw when the file is missing.
+                File.Delete(Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\11.0\Addins", "RalteVia.AddIn"));
+                File.Delete(Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\12.0\Addins", "RalteVia.AddIn"));
+                // The non-recursive Directory.Delete throws if the folder is missing or not empty.
+                // Either case abandons the remaining deletes.
+                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server\130\Tools\Binn\ManagementStudio\Extensions\RalteVia");
+                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server\140\Tools\Binn\ManagementStudio\Extensions\RalteVia");
+                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server Management Studio 18\Extensions\RalteVia");
+                Directory.Delete(@"C:\Program Files (x86)\SQL Treeo");
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// Runs each quiet uninstall command found for the bundle, then always runs
+        /// UninstallManually. It returns false when no command was found or a launch failed, and
+        /// true otherwise.
+        /// </summary>
+        private static bool RunUninstallMsiAsync(string bundleUpgradeCode)
+        {
+            Console.WriteLine("Uninstalling GUID - {0}",bundleUpgradeCode);
+            var urls = GetUninstallString(bundleUpgradeCode);
+            // If the Uninstall key is missing, urls is null and the foreach throws. The catch
+            // below then still runs UninstallManually.
+            if (urls != null && urls.Count == 0)
+            {
+                UninstallManually();
+                return false;
+            }
+            try
+            {
+                foreach (var uninstallStr in urls)
+                {
+
+                    // The command goes through cmd /c with the whole string in quotes. This lets a
+                    // stored command line that includes its own quoted path and switches run as
+                    // written.
+                    var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c \"{0}\"", uninstallStr));
+                    psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+
+                    // Start the new process
+                    System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
+                    // Wait until the uninstaller has finished
+                    proc.WaitForExit();
+                }
+                UninstallManually();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                // This wrapped exception is never thrown. Only the fallback below takes effect.
+                var newException = new Exception("Uninstallation error", ex);
+                UninstallManually();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Collects the QuietUninstallString of every Uninstall entry whose BundleUpgradeCode list
+        /// contains the code. The comparison is exact and case-sensitive, so the braces and letter
+        /// case must match the registry. The method returns null when the Uninstall key is missing
+        /// and an empty list when nothing matches.
+        /// </summary>
+        private static List<string> GetUninstallString(string bundleUpgradeCode)
+        {
+            List<string> subkeyNames = new List<string>();
+            if (!Environment.Is64BitOperatingSystem)
+            {
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                {
+                    using (RegistryKey subkey = key.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
+                    {
+                        if (subkey == null)
+                            return null;
+                        foreach (var subkeyName in subkey.GetSubKeyNames())
+                        {
+
+                            using (var swK = subkey.OpenSubKey(subkeyName))
+                            {
+                                var buc = swK.GetValue("BundleUpgradeCode");
+                                if (buc != null)
+                                {
+                                    // Bundles store BundleUpgradeCode as REG_MULTI_SZ, which reads
+                                    // back as string[]. A single REG_SZ value is skipped.
+                                    var BundleUpgradeCodes = buc as string[];
+                                    if (BundleUpgradeCodes != null)
+                                    {
+                                        if (BundleUpgradeCodes.Contains(bundleUpgradeCode))
+                                        {
+                                            buc = swK.GetValue("QuietUninstallString");
+                                            if (buc != null)
+                                            {
+                                                subkeyNames.Add(buc.ToString());
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                {
+                    // The 64-bit view is opened but the path names WOW6432Node explicitly. On
+                    // 64-bit Windows, 32-bit bundle registrations live there.
+                    using (RegistryKey subkey = key.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
+                    {
+                        if (subkey == null)
+                            return null;
+
+                        foreach (var subkeyName in subkey.GetSubKeyNames())
+                        {
+
+                            using (var swK = subkey.OpenSubKey(subkeyName))
+                            {
+                                var buc = swK.GetValue("BundleUpgradeCode");
+                                if (buc != null)
+                                {
+                                    var BundleUpgradeCodes = buc as string[];
+                                    if (BundleUpgradeCodes != null)
+                                    {
+                                        if (BundleUpgradeCodes.Contains(bundleUpgradeCode))
+                                        {
+                                            buc = swK.GetValue("QuietUninstallString");
+                                            if (buc != null)
+                                            {
+                                                subkeyNames.Add(buc.ToString());
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            return subkeyNames;
+        }
+
+
+
+        /// <summary>
+        /// Fallback that finds per-machine MSI products (SID S-1-5-18) whose DisplayName contains
+        /// "RalteVia" and runs their uninstall strings through msiexec. It then clears add-in links.
+        /// In finally it deletes the install folder and the RalteVia registry tree. All errors are
+        /// swallowed.
+        /// </summary>
+        public static void UninstallManually()
+        {
+            try
+            {
+
+                try
+                {
+                    string appToFind = "RalteVia";
+                    List<string> uninstallStrings = new List<string>();
+
+
+                    if (Environment.Is64BitOperatingSystem)
+                    {
+                        using (RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                        {
+                            string productsKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products";
+                            RegistryKey productsKey = localKey.OpenSubKey(productsKeyPath);
+                            // If the Products key is missing, this line throws and skips straight
+                            // to the finally cleanup.
+                            string[] productId = productsKey.GetSubKeyNames();
+                            foreach (var kId in productId)
+                            {
+                                RegistryKey productKey = productsKey.OpenSubKey(kId + @"\InstallProperties");
+                                if (productKey != null)
+                                {
+                                    string displayName = (string)productKey.GetValue("DisplayName");
+                                    if (displayName != null)
+                                    {
+                                        if (displayName.Contains(appToFind))
+                                        {
+
+                                            string unString = (string)productKey.GetValue("QuietUninstallString");
+                                            // A product with neither value adds null, and the
+                                            // ToLower call below then throws inside its own try
+                                            // block.
+                                            if (unString == null) unString = (string)productKey.GetValue("UninstallString");
+                                            uninstallStrings.Add(unString);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        using (RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                        {
+                            string productsKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products";
+                            RegistryKey productsKey = localKey.OpenSubKey(productsKeyPath);
+                            string[] productId = productsKey.GetSubKeyNames();
+                            foreach (var kId in productId)
+                            {
+                                RegistryKey productKey = productsKey.OpenSubKey(kId + @"\InstallProperties");
+                                if (productKey != null)
+                                {
+                                    string displayName = (string)productKey.GetValue("DisplayName");
+                                    if (displayName != null)
+                                    {
+                                        if (displayName.Contains(appToFind))
+                                        {
+
+                                            string unString = (string)productKey.GetValue("QuietUninstallString");
+                                            if (unString == null) unString = (string)productKey.GetValue("UninstallString");
+                                            uninstallStrings.Add(unString);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+
+                    if (uninstallStrings.Count > 0)
+                    {
+                        foreach (var unString in uninstallStrings)
+                        {
+                            try
+                            {
+                                Process uninstallProcess = new Process();
+                                uninstallProcess.StartInfo.FileName = "msiexec";
+                                uninstallProcess.StartInfo.WorkingDirectory = @"C:\temp\";
+
+                                // The "msiexec.exe" prefix is stripped because FileName already
+                                // names msiexec. Lower-casing affects the whole string, including
+                                // any paths. For example, "MsiExec.exe /X{...}" becomes "/x{...}".
+                                uninstallProcess.StartInfo.Arguments = unString.ToLower().Replace("msiexec.exe", "").TrimStart();
+                                uninstallProcess.StartInfo.Verb = "runas";
+                                uninstallProcess.Start();
+                                // This waits at most 60000 ms, which is one minute. A slower
+                                // uninstall keeps running while cleanup continues.
+                                uninstallProcess.WaitForExit(60000);
+                            }
+                            catch
+                            {
+
+                            }
+                        }
+                    }
+                    #region Links Cleanup
+                    try
+                    {
+                        SqlInstaller si = new SqlInstaller();
+                        si.Uninstall();
+                    }
+                    catch
+                    {
+
+                    }
+                    #endregion
+                }
+                catch (Exception ex)
+                {
+                }
+            }
+            finally
+            {
+                try
+                {
+                    #region Remove installation folder
+                    string path = "";
+                    // OpenRalteViaRegistry uses the 32-bit view plus an explicit WOW6432Node path,
+                    // so this relies on that nested path existing.
+                    using (RegistryKey ralteViaRegistry = OpenRalteViaRegistry())
+                    {
+                        if (ralteViaRegistry != null)
+                        {
+                            path = GetInstallPath(ralteViaRegistry);
+                            if (Directory.Exists(path))
+                                Directory.Delete(path, true);
+                        }
+                    }
+                    #endregion
+                    #region Remove registry if any
+                    var subKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\WOW6432Node\", true);
+                    // With throwOnMissingSubKey set to false, an absent tree is ignored. If
+                    // subKeys is null, this line throws and the catch swallows it.
+                    subKeys.DeleteSubKeyTree("RalteVia", false);
+                    subKeys.Close();
+                    #endregion
+                }
+                catch
+                {
+
+                }
+            }
+
+
+        }
+        private static RegistryKey OpenRalteViaRegistry()
+        {
+            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\WOW6432Node\RalteVia\RalteVia");
+        }
+        private static string GetInstallPath(RegistryKey ralteViaRegistry)
+        {
+            return (string)ralteViaRegistry.GetValue("InstallPath");
+        }
+    }
+}
