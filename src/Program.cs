@@ -134,16 +134,23 @@ namespace SSMSAddin.Uninstaller
         {
             Console.WriteLine("Removing Local Package Caches");
 
-            // If this root is missing, GetFiles throws DirectoryNotFoundException. Nothing here
-            // catches it, so Main stops before the registry cleanup runs.
+            // If this root is missing or a folder under it can't be read, GetFiles throws. The
+            // catch below swallows it, so Main still goes on to the registry cleanup.
             var rootPath = @"C:\ProgramData\Package Cache";
 
-            // The search is recursive, so nested cache layouts are found as well.
-            var allPossibleSetupFiles = Directory.GetFiles(rootPath, "raltevia-setup.exe", SearchOption.AllDirectories);
-            foreach (var file in allPossibleSetupFiles)
+            try
             {
-                var parentDir = new FileInfo(file).Directory.FullName;
-                Directory.Delete(parentDir, true);
+                // The search is recursive, so nested cache layouts are found as well.
+                var allPossibleSetupFiles = Directory.GetFiles(rootPath, "raltevia-setup.exe", SearchOption.AllDirectories);
+                foreach (var file in allPossibleSetupFiles)
+                {
+                    var parentDir = new FileInfo(file).Directory.FullName;
+                    Directory.Delete(parentDir, true);
+                }
+            }
+            catch
+            {
+
             }
         }
 
@@ -158,15 +165,22 @@ namespace SSMSAddin.Uninstaller
             try
             {
 
-                // File.Delete does not throw when the file is missing.
-                File.Delete(Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\11.0\Addins", "RalteVia.AddIn"));
-                File.Delete(Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\12.0\Addins", "RalteVia.AddIn"));
-                // The non-recursive Directory.Delete throws if the folder is missing or not empty.
-                // Either case abandons the remaining deletes.
-                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server\130\Tools\Binn\ManagementStudio\Extensions\RalteVia");
-                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server\140\Tools\Binn\ManagementStudio\Extensions\RalteVia");
-                Directory.Delete(@"C:\Program Files (x86)\Microsoft SQL Server Management Studio 18\Extensions\RalteVia");
-                Directory.Delete(@"C:\Program Files (x86)\SQL Treeo");
+                // Each path is deleted only if it exists: File.Delete throws when the Addins folder
+                // is missing, and Directory.Delete when the folder is. A machine usually has only
+                // some of these SSMS versions.
+                var addinFile2012 = Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\11.0\Addins", "RalteVia.AddIn");
+                if (File.Exists(addinFile2012)) File.Delete(addinFile2012);
+                var addinFile2014 = Path.Combine(@"C:\ProgramData\Microsoft\SQL Server Management Studio\12.0\Addins", "RalteVia.AddIn");
+                if (File.Exists(addinFile2014)) File.Delete(addinFile2014);
+                // The folders are deleted with their contents.
+                var extensionFolder130 = @"C:\Program Files (x86)\Microsoft SQL Server\130\Tools\Binn\ManagementStudio\Extensions\RalteVia";
+                if (Directory.Exists(extensionFolder130)) Directory.Delete(extensionFolder130, true);
+                var extensionFolder140 = @"C:\Program Files (x86)\Microsoft SQL Server\140\Tools\Binn\ManagementStudio\Extensions\RalteVia";
+                if (Directory.Exists(extensionFolder140)) Directory.Delete(extensionFolder140, true);
+                var extensionFolder18 = @"C:\Program Files (x86)\Microsoft SQL Server Management Studio 18\Extensions\RalteVia";
+                if (Directory.Exists(extensionFolder18)) Directory.Delete(extensionFolder18, true);
+                var toolFolder = @"C:\Program Files (x86)\SQL Treeo";
+                if (Directory.Exists(toolFolder)) Directory.Delete(toolFolder, true);
             }
             catch (Exception ex)
             {
@@ -345,8 +359,10 @@ namespace SSMSAddin.Uninstaller
                                             string unString = (string)productKey.GetValue("QuietUninstallString");
                                             // A product with neither value adds null, and the
                                             // ToLower call below then throws inside its own try
-                                            // block.
-                                            if (unString == null) unString = (string)productKey.GetValue("UninstallString");
+                                            // block. The plain UninstallString opens maintenance
+                                            // mode with /I or asks first with /X, so it becomes a
+                                            // quiet /X uninstall.
+                                            if (unString == null) unString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
                                             uninstallStrings.Add(unString);
                                         }
                                     }
@@ -373,7 +389,7 @@ namespace SSMSAddin.Uninstaller
                                         {
 
                                             string unString = (string)productKey.GetValue("QuietUninstallString");
-                                            if (unString == null) unString = (string)productKey.GetValue("UninstallString");
+                                            if (unString == null) unString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
                                             uninstallStrings.Add(unString);
                                         }
                                     }
@@ -391,7 +407,7 @@ namespace SSMSAddin.Uninstaller
                             {
                                 Process uninstallProcess = new Process();
                                 uninstallProcess.StartInfo.FileName = "msiexec";
-                                uninstallProcess.StartInfo.WorkingDirectory = @"C:\temp\";
+                                uninstallProcess.StartInfo.WorkingDirectory = Path.GetTempPath();
 
                                 // The "msiexec.exe" prefix is stripped because FileName already
                                 // names msiexec. Lower-casing affects the whole string, including

@@ -94,6 +94,17 @@ namespace SSMSAddin.Uninstaller.Tests
 
             Assert.DoesNotContain(files, File.Exists);
             Assert.DoesNotContain(folders, Directory.Exists);
+
+            // A missing folder or one with files in it no longer stops the deletes after it.
+            Touch(files[1]);
+            Touch(Path.Combine(folders[1], "RalteVia.dll"));
+            Directory.CreateDirectory(folders[2]);
+            Touch(Path.Combine(folders[3], "RalteVia.exe"));
+
+            RunMain();
+
+            Assert.DoesNotContain(files, File.Exists);
+            Assert.DoesNotContain(folders, Directory.Exists);
         }
 
         [Fact]
@@ -108,6 +119,13 @@ namespace SSMSAddin.Uninstaller.Tests
             RunMain();
 
             Assert.Equal(new[] { Path.Combine(cache, "nested"), Path.Combine(cache, "{C}") }, Directory.GetDirectories(cache, "*", SearchOption.AllDirectories).OrderBy(d => d, StringComparer.Ordinal));
+
+            // Without a package cache the program still goes on to the registry cleanup.
+            Directory.Delete(cache, true);
+            Seed(Registry.LocalMachine, UninstallPath + @"\Exact", "DisplayName", "RalteVia");
+
+            Assert.EndsWith("Uninstall Successfull" + Environment.NewLine, RunMain());
+            Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallPath + @"\Exact"));
         }
 
         [Fact]
@@ -141,18 +159,20 @@ namespace SSMSAddin.Uninstaller.Tests
         public void MsiFallbackUninstallsMatchingProductsAndRemovesTheInstallation()
         {
             Seed(Registry.LocalMachine, ProductsPath + @"\P1\InstallProperties", "DisplayName", "RalteVia", "QuietUninstallString", "MsiExec.exe /X{AAA} /qn", "UninstallString", "MsiExec.exe /I{AAA}");
-            Seed(Registry.LocalMachine, ProductsPath + @"\P2\InstallProperties", "DisplayName", "RalteVia Helper", "UninstallString", "MsiExec.exe /X{BBB}");
+            Seed(Registry.LocalMachine, ProductsPath + @"\P2\InstallProperties", "DisplayName", "RalteVia Helper", "UninstallString", "MsiExec.exe /I{BBB}");
             Seed(Registry.LocalMachine, ProductsPath + @"\P3\InstallProperties", "DisplayName", "Other", "UninstallString", "MsiExec.exe /X{CCC}");
             Seed(Registry.LocalMachine, ProductsPath + @"\P4\InstallProperties", "DisplayName", "RalteVia Old");
             var installPath = Path.Combine(drive, "RalteVia");
             Touch(Path.Combine(installPath, "RalteVia.dll"));
             Seed(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\RalteVia\RalteVia", "InstallPath", installPath);
-            // Mono turns the working directory C:\temp\ into the folder "temp\" inside a folder "C:".
-            var temp = Directory.CreateDirectory(Path.Combine(drive, "C:", @"temp\")).FullName;
+            // msiexec runs in the temporary folder, where the stand-in keeps its log.
+            var log = Path.Combine(Path.GetTempPath(), "msiexec.log");
+            File.Delete(log);
 
             RunMain();
 
-            Assert.Equal(new[] { "msiexec /x{aaa} /qn", "msiexec /x{bbb}" }, File.ReadAllLines(Path.Combine(temp, "msiexec.log")).Distinct().OrderBy(l => l));
+            Assert.Equal(new[] { "msiexec /qn /x{bbb}", "msiexec /x{aaa} /qn" }, File.ReadAllLines(log).Distinct().OrderBy(l => l, StringComparer.Ordinal));
+            File.Delete(log);
             Assert.False(Directory.Exists(installPath));
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\RalteVia"));
         }
