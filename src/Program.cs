@@ -219,6 +219,7 @@ namespace SSMSAddin.Uninstaller
                     System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
                     // Wait until the uninstaller has finished
                     proc.WaitForExit();
+                    proc.Dispose();
                 }
                 UninstallManually();
                 return true;
@@ -366,8 +367,10 @@ namespace SSMSAddin.Uninstaller
                                             uninstallStrings.Add(unString);
                                         }
                                     }
+                                    productKey.Close();
                                 }
                             }
+                            productsKey.Close();
                         }
                     }
                     else
@@ -393,8 +396,10 @@ namespace SSMSAddin.Uninstaller
                                             uninstallStrings.Add(unString);
                                         }
                                     }
+                                    productKey.Close();
                                 }
                             }
+                            productsKey.Close();
                         }
                     }
 
@@ -418,6 +423,7 @@ namespace SSMSAddin.Uninstaller
                                 // This waits at most 60000 ms, which is one minute. A slower
                                 // uninstall keeps running while cleanup continues.
                                 uninstallProcess.WaitForExit(60000);
+                                uninstallProcess.Dispose();
                             }
                             catch
                             {
@@ -447,8 +453,8 @@ namespace SSMSAddin.Uninstaller
                 {
                     #region Remove installation folder
                     string path = "";
-                    // OpenRalteViaRegistry uses the 32-bit view plus an explicit WOW6432Node path,
-                    // so this relies on that nested path existing.
+                    // OpenRalteViaRegistry uses the 32-bit view, plus an explicit WOW6432Node path
+                    // on 64-bit Windows.
                     using (RegistryKey ralteViaRegistry = OpenRalteViaRegistry())
                     {
                         if (ralteViaRegistry != null)
@@ -460,7 +466,7 @@ namespace SSMSAddin.Uninstaller
                     }
                     #endregion
                     #region Remove registry if any
-                    var subKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\WOW6432Node\", true);
+                    var subKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\" : @"SOFTWARE\", true);
                     // With throwOnMissingSubKey set to false, an absent tree is ignored. If
                     // subKeys is null, this line throws and the catch swallows it.
                     subKeys.DeleteSubKeyTree("RalteVia", false);
@@ -477,7 +483,7 @@ namespace SSMSAddin.Uninstaller
         }
         private static RegistryKey OpenRalteViaRegistry()
         {
-            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\WOW6432Node\RalteVia\RalteVia");
+            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\RalteVia\RalteVia" : @"SOFTWARE\RalteVia\RalteVia");
         }
         private static string GetInstallPath(RegistryKey ralteViaRegistry)
         {

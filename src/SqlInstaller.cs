@@ -172,6 +172,7 @@ namespace SSMSAddin.Uninstaller
                                         {
 
                                         }
+                                        sKey.Close();
                                     }
                                     else
                                     { }
@@ -187,6 +188,7 @@ namespace SSMSAddin.Uninstaller
                                         {
 
                                         }
+                                        sKey.Close();
                                     }
                                     else
                                     { }
@@ -235,6 +237,7 @@ namespace SSMSAddin.Uninstaller
                                         {
 
                                         }
+                                        sKey.Close();
                                     }
                                     else
                                     { }
@@ -250,6 +253,7 @@ namespace SSMSAddin.Uninstaller
                                         {
 
                                         }
+                                        sKey.Close();
                                     }
                                     else
                                     { }
@@ -297,6 +301,7 @@ namespace SSMSAddin.Uninstaller
                                     {
 
                                     }
+                                    sKey.Close();
                                 }
                                 else
                                 { }
@@ -312,6 +317,7 @@ namespace SSMSAddin.Uninstaller
                                     {
 
                                     }
+                                    sKey.Close();
                                 }
                                 else
                                 { }
