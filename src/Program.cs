@@ -28,11 +28,11 @@ namespace SSMSAddin.Uninstaller
 
             // Each code is handled on its own. A code with no installed bundle still triggers
             // UninstallManually, so the MSI-level sweep can run once per code.
-            foreach (string RalteViaBundleGuid in RalteViaBundleGuids)
+            foreach (string bundleUpgradeCode in RalteViaBundleGuids)
             {
-                // Despite the name, this call blocks until every uninstaller it starts has exited.
+                // This call blocks until every uninstaller it starts has exited.
                 // The return value is ignored.
-                RunUninstallMsiAsync(RalteViaBundleGuid);
+                RunBundleUninstall(bundleUpgradeCode);
             }
             // This runs after the installers, because any file an installer already removed would
             // make the deletes below throw.
@@ -69,18 +69,18 @@ namespace SSMSAddin.Uninstaller
                             foreach (var subkeyName in subkey.GetSubKeyNames())
                             {
 
-                                using (var swK = subkey.OpenSubKey(subkeyName))
+                                using (var entryKey = subkey.OpenSubKey(subkeyName))
                                 {
                                     // This line throws NullReferenceException if the subkey was
                                     // deleted between enumeration and open. Nothing in this method
                                     // catches it.
-                                    var dn = swK.GetValue("DisplayName");
-                                    if (dn != null)
+                                    var displayNameValue = entryKey.GetValue("DisplayName");
+                                    if (displayNameValue != null)
                                     {
-                                        var dnStr = dn as string;
+                                        var displayName = displayNameValue as string;
                                         // A DisplayName stored as a non-string type becomes null
                                         // here and never matches.
-                                        if (dnStr == "RalteVia")
+                                        if (displayName == "RalteVia")
                                         {
                                             // DeleteSubKey removes a leaf key only and throws if
                                             // the entry has child keys. The parent was opened
@@ -105,13 +105,13 @@ namespace SSMSAddin.Uninstaller
                             foreach (var subkeyName in subkey.GetSubKeyNames())
                             {
 
-                                using (var swK = subkey.OpenSubKey(subkeyName))
+                                using (var entryKey = subkey.OpenSubKey(subkeyName))
                                 {
-                                    var dn = swK.GetValue("DisplayName");
-                                    if (dn != null)
+                                    var displayNameValue = entryKey.GetValue("DisplayName");
+                                    if (displayNameValue != null)
                                     {
-                                        var dnStr = dn as string;
-                                        if (dnStr == "RalteVia")
+                                        var displayName = displayNameValue as string;
+                                        if (displayName == "RalteVia")
                                         {
                                             subkey.DeleteSubKey(subkeyName);
                                         }
@@ -193,20 +193,20 @@ namespace SSMSAddin.Uninstaller
         /// UninstallManually. It returns false when no command was found or a launch failed, and
         /// true otherwise.
         /// </summary>
-        private static bool RunUninstallMsiAsync(string bundleUpgradeCode)
+        private static bool RunBundleUninstall(string bundleUpgradeCode)
         {
             Console.WriteLine("Uninstalling GUID - {0}",bundleUpgradeCode);
-            var urls = GetUninstallString(bundleUpgradeCode);
-            // If the Uninstall key is missing, urls is null and the foreach throws. The catch
+            var uninstallStrings = GetUninstallString(bundleUpgradeCode);
+            // If the Uninstall key is missing, uninstallStrings is null and the foreach throws. The catch
             // below then still runs UninstallManually.
-            if (urls != null && urls.Count == 0)
+            if (uninstallStrings != null && uninstallStrings.Count == 0)
             {
                 UninstallManually();
                 return false;
             }
             try
             {
-                foreach (var uninstallStr in urls)
+                foreach (var uninstallStr in uninstallStrings)
                 {
 
                     // The command goes through cmd /c with the whole string in quotes. This lets a
@@ -241,7 +241,7 @@ namespace SSMSAddin.Uninstaller
         /// </summary>
         private static List<string> GetUninstallString(string bundleUpgradeCode)
         {
-            List<string> subkeyNames = new List<string>();
+            List<string> uninstallStrings = new List<string>();
             if (!Environment.Is64BitOperatingSystem)
             {
                 using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
@@ -253,22 +253,22 @@ namespace SSMSAddin.Uninstaller
                         foreach (var subkeyName in subkey.GetSubKeyNames())
                         {
 
-                            using (var swK = subkey.OpenSubKey(subkeyName))
+                            using (var entryKey = subkey.OpenSubKey(subkeyName))
                             {
-                                var buc = swK.GetValue("BundleUpgradeCode");
-                                if (buc != null)
+                                var value = entryKey.GetValue("BundleUpgradeCode");
+                                if (value != null)
                                 {
                                     // Bundles store BundleUpgradeCode as REG_MULTI_SZ, which reads
                                     // back as string[]. A single REG_SZ value is skipped.
-                                    var BundleUpgradeCodes = buc as string[];
-                                    if (BundleUpgradeCodes != null)
+                                    var bundleUpgradeCodes = value as string[];
+                                    if (bundleUpgradeCodes != null)
                                     {
-                                        if (BundleUpgradeCodes.Contains(bundleUpgradeCode))
+                                        if (bundleUpgradeCodes.Contains(bundleUpgradeCode))
                                         {
-                                            buc = swK.GetValue("QuietUninstallString");
-                                            if (buc != null)
+                                            value = entryKey.GetValue("QuietUninstallString");
+                                            if (value != null)
                                             {
-                                                subkeyNames.Add(buc.ToString());
+                                                uninstallStrings.Add(value.ToString());
                                             }
                                         }
                                     }
@@ -292,20 +292,20 @@ namespace SSMSAddin.Uninstaller
                         foreach (var subkeyName in subkey.GetSubKeyNames())
                         {
 
-                            using (var swK = subkey.OpenSubKey(subkeyName))
+                            using (var entryKey = subkey.OpenSubKey(subkeyName))
                             {
-                                var buc = swK.GetValue("BundleUpgradeCode");
-                                if (buc != null)
+                                var value = entryKey.GetValue("BundleUpgradeCode");
+                                if (value != null)
                                 {
-                                    var BundleUpgradeCodes = buc as string[];
-                                    if (BundleUpgradeCodes != null)
+                                    var bundleUpgradeCodes = value as string[];
+                                    if (bundleUpgradeCodes != null)
                                     {
-                                        if (BundleUpgradeCodes.Contains(bundleUpgradeCode))
+                                        if (bundleUpgradeCodes.Contains(bundleUpgradeCode))
                                         {
-                                            buc = swK.GetValue("QuietUninstallString");
-                                            if (buc != null)
+                                            value = entryKey.GetValue("QuietUninstallString");
+                                            if (value != null)
                                             {
-                                                subkeyNames.Add(buc.ToString());
+                                                uninstallStrings.Add(value.ToString());
                                             }
                                         }
                                     }
@@ -315,7 +315,7 @@ namespace SSMSAddin.Uninstaller
                     }
                 }
             }
-            return subkeyNames;
+            return uninstallStrings;
         }
 
 
@@ -345,10 +345,10 @@ namespace SSMSAddin.Uninstaller
                             RegistryKey productsKey = localKey.OpenSubKey(productsKeyPath);
                             // If the Products key is missing, this line throws and skips straight
                             // to the finally cleanup.
-                            string[] productId = productsKey.GetSubKeyNames();
-                            foreach (var kId in productId)
+                            string[] productIds = productsKey.GetSubKeyNames();
+                            foreach (var productId in productIds)
                             {
-                                RegistryKey productKey = productsKey.OpenSubKey(kId + @"\InstallProperties");
+                                RegistryKey productKey = productsKey.OpenSubKey(productId + @"\InstallProperties");
                                 if (productKey != null)
                                 {
                                     string displayName = (string)productKey.GetValue("DisplayName");
@@ -357,14 +357,14 @@ namespace SSMSAddin.Uninstaller
                                         if (displayName.Contains(appToFind))
                                         {
 
-                                            string unString = (string)productKey.GetValue("QuietUninstallString");
+                                            string uninstallString = (string)productKey.GetValue("QuietUninstallString");
                                             // A product with neither value adds null, and the
                                             // ToLower call below then throws inside its own try
                                             // block. The plain UninstallString opens maintenance
                                             // mode with /I or asks first with /X, so it becomes a
                                             // quiet /X uninstall.
-                                            if (unString == null) unString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
-                                            uninstallStrings.Add(unString);
+                                            if (uninstallString == null) uninstallString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
+                                            uninstallStrings.Add(uninstallString);
                                         }
                                     }
                                     productKey.Close();
@@ -379,10 +379,10 @@ namespace SSMSAddin.Uninstaller
                         {
                             string productsKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products";
                             RegistryKey productsKey = localKey.OpenSubKey(productsKeyPath);
-                            string[] productId = productsKey.GetSubKeyNames();
-                            foreach (var kId in productId)
+                            string[] productIds = productsKey.GetSubKeyNames();
+                            foreach (var productId in productIds)
                             {
-                                RegistryKey productKey = productsKey.OpenSubKey(kId + @"\InstallProperties");
+                                RegistryKey productKey = productsKey.OpenSubKey(productId + @"\InstallProperties");
                                 if (productKey != null)
                                 {
                                     string displayName = (string)productKey.GetValue("DisplayName");
@@ -391,9 +391,9 @@ namespace SSMSAddin.Uninstaller
                                         if (displayName.Contains(appToFind))
                                         {
 
-                                            string unString = (string)productKey.GetValue("QuietUninstallString");
-                                            if (unString == null) unString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
-                                            uninstallStrings.Add(unString);
+                                            string uninstallString = (string)productKey.GetValue("QuietUninstallString");
+                                            if (uninstallString == null) uninstallString = ((string)productKey.GetValue("UninstallString"))?.Replace("/I", "/X").Replace("/X", "/qn /X");
+                                            uninstallStrings.Add(uninstallString);
                                         }
                                     }
                                     productKey.Close();
@@ -406,7 +406,7 @@ namespace SSMSAddin.Uninstaller
 
                     if (uninstallStrings.Count > 0)
                     {
-                        foreach (var unString in uninstallStrings)
+                        foreach (var uninstallString in uninstallStrings)
                         {
                             try
                             {
@@ -417,7 +417,7 @@ namespace SSMSAddin.Uninstaller
                                 // The "msiexec.exe" prefix is stripped because FileName already
                                 // names msiexec. Lower-casing affects the whole string, including
                                 // any paths. For example, "MsiExec.exe /X{...}" becomes "/x{...}".
-                                uninstallProcess.StartInfo.Arguments = unString.ToLower().Replace("msiexec.exe", "").TrimStart();
+                                uninstallProcess.StartInfo.Arguments = uninstallString.ToLower().Replace("msiexec.exe", "").TrimStart();
                                 uninstallProcess.StartInfo.Verb = "runas";
                                 uninstallProcess.Start();
                                 // This waits at most 60000 ms, which is one minute. A slower
@@ -466,11 +466,11 @@ namespace SSMSAddin.Uninstaller
                     }
                     #endregion
                     #region Remove registry if any
-                    var subKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\" : @"SOFTWARE\", true);
+                    var softwareKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\WOW6432Node\" : @"SOFTWARE\", true);
                     // With throwOnMissingSubKey set to false, an absent tree is ignored. If
-                    // subKeys is null, this line throws and the catch swallows it.
-                    subKeys.DeleteSubKeyTree("RalteVia", false);
-                    subKeys.Close();
+                    // softwareKey is null, this line throws and the catch swallows it.
+                    softwareKey.DeleteSubKeyTree("RalteVia", false);
+                    softwareKey.Close();
                     #endregion
                 }
                 catch

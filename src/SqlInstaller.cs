@@ -141,8 +141,8 @@ namespace SSMSAddin.Uninstaller
                 {
 
                     RegistryKey baseKey = null;
-                    var subj = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
-                    try { baseKey = registryKey.OpenSubKey(subj); }
+                    var sqlServerKeyPath = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
+                    try { baseKey = registryKey.OpenSubKey(sqlServerKeyPath); }
                     catch (System.Exception) { }
                     if (baseKey != null)
                     {
@@ -213,8 +213,8 @@ namespace SSMSAddin.Uninstaller
                 {
 
                     RegistryKey baseKey = null;
-                    var subj = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
-                    try { baseKey = registryKey.OpenSubKey(subj); }
+                    var sqlServerKeyPath = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
+                    try { baseKey = registryKey.OpenSubKey(sqlServerKeyPath); }
                     catch (System.Exception) { }
                     if (baseKey != null)
                     {
@@ -277,8 +277,8 @@ namespace SSMSAddin.Uninstaller
             {
 
                 RegistryKey baseKey = null;
-                var subj = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
-                try { baseKey = registryKey.OpenSubKey(subj); }
+                var sqlServerKeyPath = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
+                try { baseKey = registryKey.OpenSubKey(sqlServerKeyPath); }
                 catch (System.Exception) { }
                 if (baseKey != null)
                 {
@@ -371,14 +371,14 @@ namespace SSMSAddin.Uninstaller
                                     if (isSSMS)
                                         nameKey = "SSMSInstallRoot";
 
-                                    var customPath2 = GetSetupValue(view, rootPath, versionInt, nameKey);
-                                    if (!string.IsNullOrEmpty(customPath2))
+                                    var rootDir = GetSetupValue(view, rootPath, versionInt, nameKey);
+                                    if (!string.IsNullOrEmpty(rootDir))
                                     {
                                         if (versionNumberCriteria(versionInt))
                                         {
                                             if (!isSSMS)
                                             {
-                                                var ssmsPath = Path.Combine(customPath2, @"Tools", @"Binn", @"ManagementStudio");
+                                                var ssmsPath = Path.Combine(rootDir, @"Tools", @"Binn", @"ManagementStudio");
                                                 var ssmsExe = Path.Combine(ssmsPath, "Ssms.exe");
                                                 // Tools\binn is removed only when Ssms.exe is
                                                 // present and the extension folder exists inside it.
@@ -390,10 +390,10 @@ namespace SSMSAddin.Uninstaller
                                             }
                                             // The 64-bit and 32-bit views can report the same
                                             // folder, so a path is added only once.
-                                            if (!paths.Contains(customPath2))
+                                            if (!paths.Contains(rootDir))
                                             {
 
-                                                paths.Add(customPath2);
+                                                paths.Add(rootDir);
                                             }
                                             else { }
                                         }
@@ -437,10 +437,10 @@ namespace SSMSAddin.Uninstaller
             var fullPath = Path.Combine(basePathName, relativePathName);
             if (Directory.Exists(fullPath))
             {
-                var fullPath2 = Path.Combine(basePathName, subfolderToStartDeleting);
+                var folderToDelete = Path.Combine(basePathName, subfolderToStartDeleting);
                 try
                 {
-                    Directory.Delete(fullPath2, true);
+                    Directory.Delete(folderToDelete, true);
                 }
                 catch (System.Exception ex)
                 {
