@@ -13,7 +13,6 @@ namespace SSMSAddin.Uninstaller
     /// have had their chance to clean up.
     /// </summary>
     class Program
-
     {
         static List<string> RalteViaBundleGuids = null;
         static void Main(string[] args)
@@ -182,7 +181,7 @@ namespace SSMSAddin.Uninstaller
                 var toolFolder = @"C:\Program Files (x86)\SQL Treeo";
                 if (Directory.Exists(toolFolder)) Directory.Delete(toolFolder, true);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -212,11 +211,11 @@ namespace SSMSAddin.Uninstaller
                     // The command goes through cmd /c with the whole string in quotes. This lets a
                     // stored command line that includes its own quoted path and switches run as
                     // written.
-                    var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c \"{0}\"", uninstallStr));
-                    psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                    var psi = new ProcessStartInfo("cmd.exe", string.Format("/c \"{0}\"", uninstallStr));
+                    psi.WindowStyle = ProcessWindowStyle.Hidden;
 
                     // Start the new process
-                    System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
+                    Process proc = Process.Start(psi);
                     // Wait until the uninstaller has finished
                     proc.WaitForExit();
                     proc.Dispose();
@@ -224,10 +223,8 @@ namespace SSMSAddin.Uninstaller
                 UninstallManually();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // This wrapped exception is never thrown. Only the fallback below takes effect.
-                var newException = new Exception("Uninstallation error", ex);
                 UninstallManually();
                 return false;
             }
@@ -443,7 +440,7 @@ namespace SSMSAddin.Uninstaller
                     }
                     #endregion
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
@@ -452,14 +449,13 @@ namespace SSMSAddin.Uninstaller
                 try
                 {
                     #region Remove installation folder
-                    string path = "";
                     // OpenRalteViaRegistry uses the 32-bit view, plus an explicit WOW6432Node path
                     // on 64-bit Windows.
                     using (RegistryKey ralteViaRegistry = OpenRalteViaRegistry())
                     {
                         if (ralteViaRegistry != null)
                         {
-                            path = GetInstallPath(ralteViaRegistry);
+                            var path = GetInstallPath(ralteViaRegistry);
                             if (Directory.Exists(path))
                                 Directory.Delete(path, true);
                         }

@@ -31,7 +31,6 @@ namespace SSMSAddin.Uninstaller
             {
                 File.Delete(AddInConfigFilePath2012);
             }
-            else { }
             if (File.Exists(AddInConfigFilePath2014))
             {
                 File.Delete(AddInConfigFilePath2014);
@@ -91,7 +90,7 @@ namespace SSMSAddin.Uninstaller
                     {
                         // The version number becomes the subkey name, for example 130 becomes
                         // "130".
-                        string subkey = string.Format("{0}", versionMajor); ;
+                        string subkey = versionMajor.ToString();
                         RegistryKey subKey;
                         try
                         {
@@ -174,8 +173,6 @@ namespace SSMSAddin.Uninstaller
                                         }
                                         sKey.Close();
                                     }
-                                    else
-                                    { }
                                     path = versionInt + @"\Tools\Shell\Addins";
                                     sKey = baseKey.OpenSubKey(path, true);
                                     if (sKey != null)
@@ -190,8 +187,6 @@ namespace SSMSAddin.Uninstaller
                                         }
                                         sKey.Close();
                                     }
-                                    else
-                                    { }
 
 
                                 }
@@ -239,8 +234,6 @@ namespace SSMSAddin.Uninstaller
                                         }
                                         sKey.Close();
                                     }
-                                    else
-                                    { }
                                     path = versionInt + @"\Tools\Shell\Addins";
                                     sKey = baseKey.OpenSubKey(path, true);
                                     if (sKey != null)
@@ -255,8 +248,6 @@ namespace SSMSAddin.Uninstaller
                                         }
                                         sKey.Close();
                                     }
-                                    else
-                                    { }
 
 
                                 }
@@ -303,8 +294,6 @@ namespace SSMSAddin.Uninstaller
                                     }
                                     sKey.Close();
                                 }
-                                else
-                                { }
                                 path = versionInt + @"\Tools\Shell\Addins";
                                 sKey = baseKey.OpenSubKey(path, true);
                                 if (sKey != null)
@@ -319,8 +308,6 @@ namespace SSMSAddin.Uninstaller
                                     }
                                     sKey.Close();
                                 }
-                                else
-                                { }
 
 
                             }
@@ -342,7 +329,6 @@ namespace SSMSAddin.Uninstaller
         /// </summary>
         private List<string> GetSqlServerPaths(string rootPath, Func<int, bool> versionNumberCriteria)
         {
-            string customPath = string.Empty;
             var paths = new List<string>();
             var enumViews = new[] { RegistryView.Registry64, RegistryView.Registry32 };
 
@@ -386,7 +372,6 @@ namespace SSMSAddin.Uninstaller
                                                 {
                                                     RemoveImproperFolderIfExists(ssmsPath, RelativeDestinationPathPre2018, @"Tools\binn");
                                                 }
-                                                else { }
                                             }
                                             // The 64-bit and 32-bit views can report the same
                                             // folder, so a path is added only once.
@@ -395,7 +380,6 @@ namespace SSMSAddin.Uninstaller
 
                                                 paths.Add(rootDir);
                                             }
-                                            else { }
                                         }
                                     }
 
@@ -442,7 +426,7 @@ namespace SSMSAddin.Uninstaller
                 {
                     Directory.Delete(folderToDelete, true);
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
                 }
             }
