@@ -196,8 +196,8 @@ namespace SSMSAddin.Uninstaller
         {
             Console.WriteLine("Uninstalling GUID - {0}",bundleUpgradeCode);
             var uninstallStrings = GetUninstallString(bundleUpgradeCode);
-            // If the Uninstall key is missing, uninstallStrings is null and the foreach throws. The catch
-            // below then still runs UninstallManually.
+            // If the Uninstall key is missing, uninstallStrings is null and the foreach throws. The
+            // catch below then still runs UninstallManually.
             if (uninstallStrings != null && uninstallStrings.Count == 0)
             {
                 UninstallManually();
